@@ -17,7 +17,6 @@ using Braritor.DownloadPortal.Infrastructure;
 using Braritor.DownloadPortal.Infrastructure.Services;
 using Braritor.DownloadPortal.Infrastructure.Services.Interfaces;
 using Braritor.DownloadPortal.ViewModels;
-using Braritor.DownloadPortal.ViewModels.Identity;
 using Braritor.DownloadPortal.Web.Authorization;
 using Braritor.DownloadPortal.Web.Health;
 using Braritor.DownloadPortal.Web.Helpers;
@@ -142,7 +141,7 @@ public class Program
 
         // Checks are tagged "database" and "api", so a caller can filter the checks by tag.
         builder.Services.AddHealthChecks()
-        .AddSqlServer(builder.Configuration.GetConnectionString("DefaultConnection"),null,null,null,new string[] { "database" })
+        .AddNpgSql(builder.Configuration.GetConnectionString("DefaultConnection"), name: "database", tags: new string[] { "database" })
         .Add(new HealthCheckRegistration(
             "downloadApi",
             sp => new ApiHealthCheck(sp.GetRequiredService<IHttpClientFactory>(), authServerUrl + "/api/healthcheckzy"),
@@ -151,21 +150,21 @@ public class Program
 
         // for an entity, register its repositories, e.g. completey database-oriented logic
         builder.Services.AddDbContext<ApplicationDbContext>(options =>
-            options.UseSqlServer(connectionString, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery) // to avoid loading joined excess data unnecessarily, still works best in split mode
+            options.UseNpgsql(connectionString, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery) // to avoid loading joined excess data unnecessarily, still works best in split mode
                 .MigrationsAssembly(migrationsAssembly))
             ,ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 
         // ASP.NET Identity stores use this context, so users and roles live on UserConnection.
         builder.Services.AddDbContext<IdpDbContext>(options =>
-            options.UseSqlServer(userConnection, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery) // to avoid loading joined excess data unnecessarily, still works best in split mode
+            options.UseNpgsql(userConnection, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery) // to avoid loading joined excess data unnecessarily, still works best in split mode
                 .MigrationsAssembly(migrationsAssembly))
             ,ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 
-        builder.Services.AddDbContext<PersistedGrantDbContext>(options => options.UseSqlServer(idpConnectionString, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery)
+        builder.Services.AddDbContext<PersistedGrantDbContext>(options => options.UseNpgsql(idpConnectionString, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery)
         .MigrationsAssembly(migrationsAssembly))
             ,ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 
-        builder.Services.AddDbContext<ConfigurationDbContext>(options => options.UseSqlServer(idpConnectionString, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery)
+        builder.Services.AddDbContext<ConfigurationDbContext>(options => options.UseNpgsql(idpConnectionString, b => b.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery)
         .MigrationsAssembly(migrationsAssembly))
             , ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 
@@ -247,12 +246,12 @@ public class Program
         builderIdp
             .AddConfigurationStore(opt =>
             {
-                opt.ConfigureDbContext = c => c.UseSqlServer(builder.Configuration.GetConnectionString("DefaultConnection"),
+                opt.ConfigureDbContext = c => c.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection"),
                     sql => sql.MigrationsAssembly(migrationsAssembly));
             })
             .AddOperationalStore(opt =>
             {
-                opt.ConfigureDbContext = o => o.UseSqlServer(builder.Configuration.GetConnectionString("DefaultConnection"),
+                opt.ConfigureDbContext = o => o.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection"),
                     sql => sql.MigrationsAssembly(migrationsAssembly));
             })
             .AddAspNetIdentity<Domain.Identity.ApplicationUser>()
@@ -315,6 +314,7 @@ public class Program
 
         //// Add services to the container.
         builder.Services.AddControllersWithViews();
+        builder.Services.AddRazorPages();
 
         // Swagger - Enable minimal api's
         builder.Services.AddEndpointsApiExplorer();
@@ -484,6 +484,8 @@ public class Program
             endpoints.MapControllerRoute(
                 name: "default",
                 pattern: "{controller}/{action=Index}/{id?}");
+
+            endpoints.MapRazorPages();
 
             //// for unknow/undefined api call, when UseSpa is use
             //// https://github.com/dotnet/aspnetcore/blob/main/src/Mvc/Mvc.Core/src/ApiBehaviorOptions.cs

@@ -1,0 +1,11 @@
+namespace Braritor.DownloadPortal.Domain
+{
+    public class Customer
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = "";
+        public string AccountNumber { get; set; } = "";
+        public bool IsActive { get; set; }
+        public bool IsDeleted { get; set; }
+    }
+}

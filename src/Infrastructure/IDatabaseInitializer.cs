@@ -1,0 +1,7 @@
+namespace Braritor.DownloadPortal.Infrastructure
+{
+    public interface IDatabaseInitializer
+    {
+        Task SeedAsync();
+    }
+}

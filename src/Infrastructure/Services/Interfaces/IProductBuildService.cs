@@ -1,0 +1,9 @@
+using Braritor.DownloadPortal.Domain;
+
+namespace Braritor.DownloadPortal.Infrastructure.Services.Interfaces
+{
+    public interface IProductBuildService
+    {
+        Task<List<ProductBuild>> GetProductBuildsAsync(int productId);
+    }
+}

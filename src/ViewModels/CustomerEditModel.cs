@@ -1,0 +1,7 @@
+namespace Braritor.DownloadPortal.ViewModels
+{
+    public class CustomerEditModel : CustomerCreateModel
+    {
+        public int Id { get; set; }
+    }
+}

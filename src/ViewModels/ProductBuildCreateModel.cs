@@ -1,0 +1,7 @@
+namespace Braritor.DownloadPortal.ViewModels
+{
+    public class ProductBuildCreateModel
+    {
+        public string? DownloadLink { get; set; }
+    }
+}

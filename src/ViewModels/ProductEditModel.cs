@@ -1,0 +1,7 @@
+namespace Braritor.DownloadPortal.ViewModels
+{
+    public class ProductEditModel : ProductCreateModel
+    {
+        public int Id { get; set; }
+    }
+}
