@@ -30,7 +30,7 @@ namespace Braritor.DownloadPortal.Web.Authorization
                 return;
             }
 
-            var claims = new List<Claim> { new Claim("sub", user.Id), new Claim("name", user.UserName) };
+            var claims = new List<Claim> { new Claim("name", user.UserName) };
             foreach (var roleName in await _userManager.GetRolesAsync(user))
             {
                 claims.Add(new Claim("role", roleName));
