@@ -82,6 +82,8 @@ namespace Braritor.DownloadPortal.Web.Tests
             finally
             {
                 new NpgsqlCommand("ALTER DATABASE downloadportal_tuned ALLOW_CONNECTIONS true", postgres).ExecuteNonQuery();
+                // The program runs in this process: its pooled connections were terminated.
+                NpgsqlConnection.ClearAllPools();
             }
         }
     }
