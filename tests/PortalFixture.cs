@@ -9,7 +9,6 @@ using System.Text.Json;
 using Braritor.DownloadPortal.Domain;
 using Braritor.DownloadPortal.Domain.Identity;
 using Braritor.DownloadPortal.Infrastructure;
-using Braritor.DownloadPortal.Web;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -94,6 +93,15 @@ namespace Braritor.DownloadPortal.Web.Tests
             var response = await RequestTokenAsync(userName, password);
             var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             return json.RootElement.GetProperty("access_token").GetString()!;
+        }
+
+        /// <summary>
+        /// Decodes one part of a JWT.
+        /// </summary>
+        public static byte[] FromBase64Url(string part)
+        {
+            part = part.Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '='));
         }
 
         public async Task<HttpClient> AdminAsync() => Client(await TokenAsync());

@@ -47,7 +47,7 @@ namespace Braritor.DownloadPortal.Web.Tests
         public async Task TokensAndDataProtectionKeysUseTheConfiguredCertificate()
         {
             var parts = (await _tuned.TokenAsync()).Split('.');
-            var signature = Convert.FromBase64String(parts[2].Replace('-', '+').Replace('_', '/').PadRight(parts[2].Length + (4 - parts[2].Length % 4) % 4, '='));
+            var signature = PortalInstance.FromBase64Url(parts[2]);
             var publicKey = _fixture.SigningCertificate.GetRSAPublicKey()!;
             Assert.True(publicKey.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -17,19 +16,13 @@ namespace Braritor.DownloadPortal.Web.Tests
             _portal = fixture.Portal;
         }
 
-        public static JsonElement Claims(string token)
-        {
-            var payload = token.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            return JsonDocument.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '='))).RootElement;
-        }
-
         [Fact]
         public async Task AdministratorSignsInWithThePasswordGrant()
         {
             var discovery = JsonDocument.Parse(await _portal.Client().GetStringAsync(".well-known/openid-configuration")).RootElement;
             Assert.Equal(_portal.BaseUrl, discovery.GetProperty("issuer").GetString());
 
-            var claims = Claims(await _portal.TokenAsync());
+            var claims = JsonDocument.Parse(PortalInstance.FromBase64Url((await _portal.TokenAsync()).Split('.')[1])).RootElement;
             Assert.Equal("admin", claims.GetProperty("name").GetString());
             Assert.Equal("administrator", claims.GetProperty("role").GetString());
             Assert.False(string.IsNullOrEmpty(claims.GetProperty("sub").GetString()));
