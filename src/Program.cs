@@ -246,12 +246,12 @@ public class Program
         builderIdp
             .AddConfigurationStore(opt =>
             {
-                opt.ConfigureDbContext = c => c.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection"),
+                opt.ConfigureDbContext = c => c.UseNpgsql(idpConnectionString,
                     sql => sql.MigrationsAssembly(migrationsAssembly));
             })
             .AddOperationalStore(opt =>
             {
-                opt.ConfigureDbContext = o => o.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection"),
+                opt.ConfigureDbContext = o => o.UseNpgsql(idpConnectionString,
                     sql => sql.MigrationsAssembly(migrationsAssembly));
             })
             .AddAspNetIdentity<Domain.Identity.ApplicationUser>()
@@ -435,7 +435,7 @@ public class Program
         {
             app.UseExceptionHandler("/Error");
             app.UseHsts();
-            Microsoft.IdentityModel.Logging.IdentityModelEventSource.ShowPII = true;
+            Microsoft.IdentityModel.Logging.IdentityModelEventSource.ShowPII = false;
         }
 
         var nonWindowReverseProxyScheme = app.Configuration["NonWindowReverseProxyScheme"];
@@ -555,7 +555,7 @@ public class Program
 
         var ipstring = ip?.ToString();
         if (ipstring == "::1")
-            ipstring = Dns.GetHostEntry(Dns.GetHostName()).AddressList[1].ToString();
+            ipstring = Dns.GetHostEntry(Dns.GetHostName()).AddressList.ElementAtOrDefault(1)?.ToString() ?? ipstring;
         return ipstring;
     }
 

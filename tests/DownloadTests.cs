@@ -48,6 +48,12 @@ namespace Braritor.DownloadPortal.Web.Tests
             var again = await customer.PutAsync($"api/download/{history.Id}", null);
             Assert.True((await again.Content.ReadFromJsonAsync<DownloadHistoryViewModel>())!.DownloadDate > history.DownloadDate);
 
+            await _portal.AddUserAsync("dl101user", "DL-101");
+            var otherCustomer = _portal.Client(await _portal.TokenAsync("dl101user"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await otherCustomer.GetAsync($"api/download/user/{user.Id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await otherCustomer.PutAsync($"api/download/{history.Id}", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await customer.GetAsync($"api/download/user/{user.Id}")).StatusCode);
+
             var admin = await _portal.AdminAsync();
             var forUser = (await admin.GetFromJsonAsync<List<DownloadViewModel>>($"api/download/user/{user.Id}"))!;
             Assert.Equal(new[] { history.Id }, forUser.Select(d => d.Id));

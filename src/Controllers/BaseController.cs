@@ -138,11 +138,11 @@ namespace Braritor.DownloadPortal.Web.Controllers
 
             var ip = ipAddr != null ? ipAddr.ToString() : null;
             // A loopback IPv6 caller is replaced by the second address of this host's DNS entry; a
-            // host with fewer than two addresses makes the indexer throw.
+            // host with fewer than two addresses keeps "::1".
             if (ip == "::1")
             {
                 var host = Dns.GetHostEntry(Dns.GetHostName());
-                ip = host.AddressList[1].ToString();
+                ip = host.AddressList.ElementAtOrDefault(1)?.ToString() ?? ip;
             }
 
             return ip;

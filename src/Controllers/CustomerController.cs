@@ -491,7 +491,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
                     var (success, message2) = await this._emailSender.SendEmailAsync(message);
                     if(!success)
                     {
-                        LogError($"SendProductUpdateEmailsAsync(productId = {productId}, emails = {emails}) failed and errors are {message2}");
+                        LogError($"SendProductUpdateEmailsAsync(productId = {productId}, emails = {string.Join(';', emails)}) failed and errors are {message2}");
                         // Builds a semicolon-separated list of the addresses that failed, for
                         // example "a@x;b@y", which is returned in the 400 response.
                         if(sb.Length == 0)
@@ -521,7 +521,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             }
             catch (Exception ex)
             {
-                LogError(ex, $"SendProductUpdateEmailsAsync(customerId = {customerId}, productId = {productId}, emails = {emails})");
+                LogError(ex, $"SendProductUpdateEmailsAsync(customerId = {customerId}, productId = {productId}, emails = {string.Join(';', emails ?? new List<string>())})");
                 return CreateInternalServerError(ex);
             }
         }

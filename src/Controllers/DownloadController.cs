@@ -157,6 +157,12 @@ namespace Braritor.DownloadPortal.Web.Controllers
                     return NotFound(downloadHistoryId);
                 }
 
+                // Only the user who downloaded the file gets its history id from the downloads list.
+                if (downloadHistoryInDb.UserId != _userId)
+                {
+                    return Forbid();
+                }
+
                 var (result, errors) = await _downloadHistoryService.UpdateDownloadHistoryAsync(downloadHistoryInDb);
                 if (result)
                 {
@@ -188,6 +194,12 @@ namespace Braritor.DownloadPortal.Web.Controllers
         {
             try
             {
+                // A customer may read only their own downloads.
+                if (userId != _userId && !User.IsInRole("administrator"))
+                {
+                    return Forbid();
+                }
+
                 var user = await _accountManager.GetUserByIdAsync(userId);
                 if (user == null)
                 {
