@@ -26,9 +26,9 @@ namespace Braritor.DownloadPortal.Web.Controllers
         /// The response body is only the exception message, with an optional support sentence
         /// added, and the status is always 500.
         /// </summary>
-        protected ObjectResult CreateInternalServerError(Exception e, bool addSupprtMessage = false)
+        protected ObjectResult CreateInternalServerError(Exception e, bool addSupportMessage = false)
         {
-            var er = new ObjectResult(addSupprtMessage ? e.Message + ". Please contact support@portal-support.example." : e.Message);
+            var er = new ObjectResult(addSupportMessage ? e.Message + ". Please contact support@portal-support.example." : e.Message);
             er.StatusCode = 500;
             return er;
         }

@@ -39,7 +39,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
 
         public CustomerController(
             ICustomerService customerService,
-            IDownloadHistoryService DownloadHistoryService,
+            IDownloadHistoryService downloadHistoryService,
             IProductBuildService productBuildService,
             ISubscriptionService subscriptionService,
             IMapper mapper,
@@ -53,7 +53,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
         )
         {
             _customerService = customerService;
-            _downloadHistoryService = DownloadHistoryService;
+            _downloadHistoryService = downloadHistoryService;
             _productBuildService = productBuildService;
             _subscriptionService = subscriptionService;
             _mapper = mapper;
@@ -488,10 +488,10 @@ namespace Braritor.DownloadPortal.Web.Controllers
                 foreach (var email in emails)
                 {
                     var message = new Message(new List<string>() { email }, _productUpdateEmailSubject, messageContent, isHtml: true);
-                    var (success, message2) = await this._emailSender.SendEmailAsync(message);
+                    var (success, sendError) = await this._emailSender.SendEmailAsync(message);
                     if(!success)
                     {
-                        LogError($"SendProductUpdateEmailsAsync(productId = {productId}, emails = {string.Join(';', emails)}) failed and errors are {message2}");
+                        LogError($"SendProductUpdateEmailsAsync(productId = {productId}, emails = {string.Join(';', emails)}) failed and errors are {sendError}");
                         // Builds a semicolon-separated list of the addresses that failed, for
                         // example "a@x;b@y", which is returned in the 400 response.
                         if(sb.Length == 0)

@@ -18,13 +18,13 @@ namespace Braritor.DownloadPortal.Web.Controllers
         private readonly ICustomerService _customerService;
         private readonly IDownloadHistoryService _downloadHistoryService;
 
-        public DownloadHistoryController(IDownloadHistoryService DownloadHistoryService,
+        public DownloadHistoryController(IDownloadHistoryService downloadHistoryService,
                                          ICustomerService customerService,
                                          IMapper mapper,
                                          ILogger<DownloadHistoryController> logger,
                                          IHttpContextAccessor httpAccessor)
         {
-            _downloadHistoryService = DownloadHistoryService;
+            _downloadHistoryService = downloadHistoryService;
             _customerService = customerService;
             _mapper = mapper;
             _logger = logger;
