@@ -91,7 +91,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             catch (Exception e)
             {
                 LogError(e, $"CreateDownloadHistoryAsync({createModel})");
-                return CreateInternalServerError(e); ;
+                return CreateInternalServerError(e);
             }
         }
 
@@ -176,7 +176,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             catch (Exception e)
             {
                 LogError(e, $"UpdateDownloadHistoryAsync(downloadHistoryId = {downloadHistoryId})");
-                return CreateInternalServerError(e); ;
+                return CreateInternalServerError(e);
             }
         }
 
@@ -244,7 +244,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
                     return Ok(null);
                 }
 
-                customers[0]!.AccountNumber = "";
+                customers[0].AccountNumber = "";
                 return Ok(customers[0]);
             }
             catch (Exception e)
@@ -269,7 +269,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             }
 
             var customer = customers[0];
-            var downloads = await _customerService.GetDownloadsAsync(customer.Id!, pageNumber, pageSize);
+            var downloads = await _customerService.GetDownloadsAsync(customer.Id, pageNumber, pageSize);
             var validLinks = _nextCloudService.GetValidLinks(downloads.Select(d => d.DownloadLink).ToList());
 
             if (_userName == user.UserName)
@@ -281,8 +281,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
                 }
             }
 
-            var downloadHistories = await _downloadHistoryService.GetDownloadHistoryForCustomerUserAsync(customer.Id, -1, -1);
-            var downloadHistoriesForCustomer = downloadHistories;
+            var downloadHistoriesForCustomer = await _downloadHistoryService.GetDownloadHistoryForCustomerUserAsync(customer.Id, -1, -1);
             var downloadVMs = new List<DownloadViewModel>();
             foreach (var download in downloads)
             {

@@ -137,7 +137,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             catch (Exception e)
             {
                 LogError(e, $"GetDownloadHistoryAsync(id = {id})");
-                return CreateInternalServerError(e); ;
+                return CreateInternalServerError(e);
             }
         }
 
@@ -179,7 +179,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             catch (Exception e)
             {
                 LogError(e, $"DeleteDownloadHistoryAsync(id = {id})");
-                return CreateInternalServerError(e); ;
+                return CreateInternalServerError(e);
             }
         }
         
@@ -209,7 +209,7 @@ namespace Braritor.DownloadPortal.Web.Controllers
             catch (Exception e)
             {
                 LogError(e, $"PurgeProductBuildAsync(expirationDate = {expirationDate})");
-                return CreateInternalServerError(e); ;
+                return CreateInternalServerError(e);
             }
         }
     }

@@ -8,7 +8,7 @@ namespace Braritor.DownloadPortal.Web.Validators
         public ProductBuildCreateModelValidator()
         {
             // Only the download link is required here; other build fields pass unchecked.
-            RuleFor(b => b.DownloadLink).NotEmpty().WithMessage("Product build download link can not be empty."); ;
+            RuleFor(b => b.DownloadLink).NotEmpty().WithMessage("Product build download link can not be empty.");
         }
     }
 }
